@@ -168,11 +168,11 @@ internal class Program
                 if (written > 0) intermediate.Write(outBuf, 0, written);
                 done += read;
                 var pct = (done * 100L) / ctLen;
-                // Prints only when the integer percent lands exactly on a multiple of 5. A chunk
-                // that jumps past one prints nothing for it.
-                if (pct != lastReportedPct && pct % 5 == 0)
+                // Prints once for each new 5% step reached, also when a chunk jumps past the
+                // exact multiple.
+                if (pct - pct % 5 > lastReportedPct)
                 {
-                    lastReportedPct = pct;
+                    lastReportedPct = pct - pct % 5;
                     Console.Write($"\r🔓 Decrypt + decompress: {pct}%   ");
                 }
             }
