@@ -147,9 +147,10 @@ internal class Program
             // leave an earlier file intact.
             await using var dst = new FileStream(output.FullName, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024);
 
-            // Decrypted (still gzip-compressed) bytes are buffered in memory so that
-            // nothing is decompressed before the GCM auth tag has been verified.
-            using var intermediate = new MemoryStream((int)Math.Min(ctLen, int.MaxValue));
+            // Decrypted (still gzip-compressed) bytes are buffered in a temporary file, deleted on
+            // close, so that nothing is decompressed before the GCM auth tag has been verified and
+            // backups beyond the 2 GB array limit fit.
+            using var intermediate = new FileStream(Path.GetTempFileName(), FileMode.Open, FileAccess.ReadWrite, FileShare.None, 64 * 1024, FileOptions.DeleteOnClose);
             var buf = new byte[64 * 1024];
             long done = 0;
             long lastReportedPct = -1;
@@ -190,8 +191,8 @@ internal class Program
             {
                 Console.WriteLine();
                 Console.Error.WriteLine("❌ Decrypt başarısız: passphrase yanlış veya dosya bozuk (GCM tag verification failed)");
-                // Clean up partial output
-                try { dst.Dispose(); File.Delete(output.FullName); } catch { }
+                // Clean up partial output and the temporary file
+                try { dst.Dispose(); intermediate.Dispose(); File.Delete(output.FullName); } catch { }
                 Environment.Exit(5);
                 return;
             }

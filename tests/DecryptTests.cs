@@ -12,6 +12,8 @@ public class DecryptTests : IDisposable
     private const string Sql = "CREATE TABLE t (id INT, ad TEXT);\nINSERT INTO t VALUES (1, 'Çağrı');\nINSERT INTO t VALUES (2, 'Şule');\n";
     private const string Pass = "Gizli Şifre: çığöüİ";
     private readonly DirectoryInfo dir = Directory.CreateTempSubdirectory("mbk-");
+    // Caps the program's GC heap when set, so that a run shows whether a backup is held in memory whole.
+    private string? heapLimit;
 
     public void Dispose() => dir.Delete(recursive: true);
 
@@ -32,7 +34,7 @@ public class DecryptTests : IDisposable
         return [.. "MUBK"u8, 0x01, .. salt, .. iv, .. iter, .. ct, .. tag];
     }
 
-    private static (int Code, string Out, string Err) Run(string? envPass, params string[] args)
+    private (int Code, string Out, string Err) Run(string? envPass, params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet")
         {
@@ -46,6 +48,7 @@ public class DecryptTests : IDisposable
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment.Remove("MUBI_BACKUP_PASSPHRASE");
         if (envPass != null) psi.Environment["MUBI_BACKUP_PASSPHRASE"] = envPass;
+        if (heapLimit != null) psi.Environment["DOTNET_GCHeapHardLimit"] = heapLimit;
         using var p = Process.Start(psi)!;
         var err = p.StandardError.ReadToEndAsync();
         var output = p.StandardOutput.ReadToEnd();
@@ -133,6 +136,20 @@ public class DecryptTests : IDisposable
         (code, _, var err) = Run(null);
         Assert.Equal(1, code);
         Assert.Contains("Option '--in' is required.", err);
+    }
+
+    [Fact]
+    public void BackupLargerThanTheHeap_IsDecrypted()
+    {
+        var sql = new StringBuilder();
+        for (var i = 0; i < 600_000; i++) sql.Append($"INSERT INTO t VALUES ({i}, '{RandomNumberGenerator.GetHexString(64)}');\n");
+        var input = Write("big.mbk", MakeBackup(sql.ToString(), Pass));
+        heapLimit = "0x1000000"; // 16 MB, below the backup's size
+
+        var (code, _, err) = Run(null, "--in", input, "-p", Pass);
+
+        Assert.True(code == 0, err);
+        Assert.Equal(sql.ToString(), File.ReadAllText(Path.Combine(dir.FullName, "big.sql")));
     }
 
     [Fact]
