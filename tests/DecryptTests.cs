@@ -34,6 +34,14 @@ public class DecryptTests : IDisposable
         return [.. "MUBK"u8, 0x01, .. salt, .. iv, .. iter, .. ct, .. tag];
     }
 
+    // INSERT lines with random hex, which gzip cannot shrink much.
+    private static string RandomInserts(int count)
+    {
+        var sql = new StringBuilder();
+        for (var i = 0; i < count; i++) sql.Append($"INSERT INTO t VALUES ({i}, '{RandomNumberGenerator.GetHexString(64)}');\n");
+        return sql.ToString();
+    }
+
     private (int Code, string Out, string Err) Run(string? envPass, params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet")
@@ -141,23 +149,20 @@ public class DecryptTests : IDisposable
     [Fact]
     public void BackupLargerThanTheHeap_IsDecrypted()
     {
-        var sql = new StringBuilder();
-        for (var i = 0; i < 600_000; i++) sql.Append($"INSERT INTO t VALUES ({i}, '{RandomNumberGenerator.GetHexString(64)}');\n");
-        var input = Write("big.mbk", MakeBackup(sql.ToString(), Pass));
+        var sql = RandomInserts(600_000);
+        var input = Write("big.mbk", MakeBackup(sql, Pass));
         heapLimit = "0x1000000"; // 16 MB, below the backup's size
 
         var (code, _, err) = Run(null, "--in", input, "-p", Pass);
 
         Assert.True(code == 0, err);
-        Assert.Equal(sql.ToString(), File.ReadAllText(Path.Combine(dir.FullName, "big.sql")));
+        Assert.Equal(sql, File.ReadAllText(Path.Combine(dir.FullName, "big.sql")));
     }
 
     [Fact]
     public void Progress_ShowsStepsAChunkJumpsPast()
     {
-        var sql = new StringBuilder();
-        for (var i = 0; i < 7_700; i++) sql.Append($"INSERT INTO t VALUES ({i}, '{RandomNumberGenerator.GetHexString(64)}');\n");
-        var input = Write("big.mbk", MakeBackup(sql.ToString(), Pass));
+        var input = Write("big.mbk", MakeBackup(RandomInserts(7_700), Pass));
 
         var (code, output, err) = Run(null, "--in", input, "-p", Pass);
 
