@@ -97,7 +97,7 @@ internal class Program
             var iterBytes = header.AsSpan(33, 4).ToArray();
             // The count is stored big-endian. Bytes 00 01 86 A0 give 100000.
             if (BitConverter.IsLittleEndian) Array.Reverse(iterBytes); // big-endian to int
-            var iterations = (int)BitConverter.ToInt32(iterBytes);
+            var iterations = BitConverter.ToInt32(iterBytes);
             // Bounds reject corrupted headers, including high-bit values that read as negative.
             if (iterations < 10_000 || iterations > 10_000_000)
             {
