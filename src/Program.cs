@@ -67,7 +67,7 @@ internal class Program
             await using var src = new FileStream(input.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024);
 
             var header = new byte[37];
-            if (await src.ReadAsync(header) != 37)
+            if (await src.ReadAsync(header) != header.Length)
             {
                 Console.Error.WriteLine("❌ Header okunamadı");
                 Environment.Exit(3);
@@ -142,7 +142,7 @@ internal class Program
             // ctLen includes the trailing 16-byte tag, because the tag is streamed through
             // ProcessBytes with the ciphertext. A 100-byte file gives ctLen 63, of which 47 bytes
             // are ciphertext.
-            var ctLen = size - 37;
+            var ctLen = size - header.Length;
             // The output file is created or truncated before decryption, so a failed run cannot
             // leave an earlier file intact.
             await using var dst = new FileStream(output.FullName, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024);
