@@ -163,8 +163,7 @@ internal class Program
                 if (read == 0) break;
                 // In decrypt mode GCM holds back the last 16 bytes as a possible tag, so a chunk
                 // can yield fewer output bytes than were read, or none.
-                var maxOut = gcm.GetUpdateOutputSize(read);
-                var outBuf = new byte[maxOut];
+                var outBuf = new byte[gcm.GetUpdateOutputSize(read)];
                 var written = gcm.ProcessBytes(buf, 0, read, outBuf, 0);
                 if (written > 0) intermediate.Write(outBuf, 0, written);
                 done += read;
